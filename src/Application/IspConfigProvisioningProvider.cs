@@ -549,7 +549,7 @@ public sealed class IspConfigProvisioningProvider :
             {
                 // A credential refused for use reads as a rejected login. Any other
                 // refusal says the panel refused.
-                var outcome = refusal == PanelRefusalReason.Forbidden
+                var outcome = refusal == PanelRefusalReason.AccessDenied
                     ? PanelConnectionOutcome.LoginRejected
                     : PanelConnectionOutcome.Failed;
                 return PanelConnectionTestResult.Failed(outcome);

@@ -37,12 +37,12 @@ internal sealed class IspConfigGateway : IIspConfigGateway
         try
         {
             var reply = await rpc.CallAsync("login", endpoint.CreateLoginArguments(), ct);
-            // On login, a syntax or permission fault means the credentials were refused; any other
-            // fault class is reported as unrecognised.
+            // On login, a failed-login or permission-denied fault means the credentials were refused;
+            // any other fault class is reported as unrecognised.
             var sessionId = reply.Fault switch
             {
                 IspConfigFault.None => IspConfigJson.ReadText(reply.Response),
-                IspConfigFault.Syntax or IspConfigFault.Permission => throw new IspConfigAccessRejectedException(),
+                IspConfigFault.LoginFailed or IspConfigFault.PermissionDenied => throw new IspConfigAccessRejectedException(),
                 _ => throw new IspConfigApiException(Domain.Enums.IspConfigFailure.UnrecognisedFault),
             };
 

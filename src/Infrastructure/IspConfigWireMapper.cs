@@ -111,10 +111,10 @@ internal static class IspConfigWireMapper
         }
 
         return new IspConfigUsageReading(
-            usedDiskBytes: usedKilobytes,
-            diskLimitMb: SumLimits(sites.Select(static site => site.HdQuota).ToList()),
-            usedTrafficBytes: usedTrafficBytes,
-            trafficLimitMb: SumLimits(sites.Select(static site => site.TrafficQuota).ToList()));
+            DiskUsedBytes: usedKilobytes,
+            DiskLimitBytes: SumLimits(sites.Select(static site => site.HdQuota).ToList()),
+            BandwidthUsedBytes: usedTrafficBytes,
+            BandwidthLimitBytes: SumLimits(sites.Select(static site => site.TrafficQuota).ToList()));
     }
 
     /// <summary>
