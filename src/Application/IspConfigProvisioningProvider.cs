@@ -331,7 +331,7 @@ public sealed class IspConfigProvisioningProvider :
 
         // A refused delete counts as done only when the account is really gone.
         var remaining = await session.FindClientAsync(client.Username, ct).ConfigureAwait(false);
-        return remaining.TryGet(out _) ? PanelActionResult.Refused(refusal) : PanelActionResult.AlreadyDone();
+        return remaining.Outcome == IspConfigOutcome.Absent ? PanelActionResult.AlreadyDone() : PanelActionResult.Refused(refusal);
     }
 
     /// <summary>
