@@ -16,6 +16,7 @@ internal sealed class ScriptedPanel : HttpMessageHandler, IPanelTransport
 {
     public const string PermissionDenied = "You do not have the permissions to access this function.";
     public const string NoLogin = "There is no user account for this user name.";
+    public const string Templates = """[{"template_id":"1","template_name":"Basic","template_type":"m","limit_web_quota":"500"},{"template_id":"2","template_name":"Business","template_type":"m"}]""";
 
     public static readonly PanelServerConnection Server = new()
     {
@@ -33,6 +34,13 @@ internal sealed class ScriptedPanel : HttpMessageHandler, IPanelTransport
     }
 
     public List<(string Method, JsonObject Body)> Calls { get; } = [];
+
+    public static string ClientRow(string locked = "n")
+        => $$"""{"client_id":"7","username":"alice","locked":"{{locked}}","template_master":"1","default_webserver":"3"}""";
+
+    /// <summary>The account alice, client 7 on web server 3 with package 1, as the panel shows it.</summary>
+    public ScriptedPanel WithClient(string locked = "n")
+        => Ok("client_get_by_username", """{"client_id":"7"}""").Ok("client_get", ClientRow(locked));
 
     public ScriptedPanel Ok(string method, params string[] responses)
         => Answer(method, [.. responses.Select(response => Envelope("ok", "", response))]);
