@@ -193,7 +193,7 @@ internal sealed class Panel(IConfiguration settings)
     private static JsonObject Params(JsonObject arguments)
         => arguments["params"]?.DeepClone() as JsonObject ?? [];
 
-    /// <summary>A client row as client_get shows it: every field but the password.</summary>
+    /// <summary>A stored row as a get shows it: every field but a password.</summary>
     private static JsonNode Row(JsonObject row)
     {
         var shown = (JsonObject)row.DeepClone();
