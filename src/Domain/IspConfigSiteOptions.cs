@@ -64,13 +64,13 @@ public sealed record IspConfigSiteOptions
 
     /// <summary>Two lowercase letters.</summary>
     private static readonly System.Text.RegularExpressions.Regex LanguagePattern =
-        new("^[a-z]{2}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        new(@"^[a-z]{2}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     /// <summary>
     /// The theme names this plugin accepts: lowercase letters, digits, underscores and hyphens, at most 32 of them.
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex ThemePattern =
-        new("^[a-z0-9_-]{1,32}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        new(@"^[a-z0-9_-]{1,32}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Reads a configuration's override values, which are absent when the product carries none and the defaults
