@@ -7,7 +7,7 @@ namespace Renrelia.Hostpanel.Plugins.IspConfig.Infrastructure;
 
 /// <summary>
 /// Reads a JSON member as the text ISPConfig sent, whatever JSON type the
-/// panel gave it. A panel that emits a column as a number is still a
+/// panel gave it. A panel that emits a column as a number is still a
 /// successful reply, and tolerating that keeps the wire tolerant exactly where
 /// it needs to be: at the boundary, not in the domain.
 /// </summary>

@@ -9,7 +9,7 @@ namespace Renrelia.Hostpanel.Plugins.IspConfig.Infrastructure;
 
 /// <summary>
 /// Turns the wire objects into domain values, turning an unusable reply into a
-/// controlled failure. ISPConfig's limit sentinel is <c>-1</c>, a flag
+/// controlled failure. ISPConfig's limit sentinel is <c>-1</c>, a flag
 /// <c>y</c>, and a limit arrives as text; none of that leaks past this class.
 /// </summary>
 internal static class IspConfigWireMapper
@@ -82,7 +82,7 @@ internal static class IspConfigWireMapper
         IReadOnlyList<IspConfigQuotaWire> sites,
         IReadOnlyList<IspConfigTrafficWire> traffic)
     {
-        // A negative figure is ISPConfig's refusal to answer; such a
+        // A negative figure is ISPConfig's refusal to answer; such a
         // site is left out, and with no answer at all the usage stays unknown.
         long? usedKilobytes = null;
         foreach (IspConfigQuotaWire site in sites)
@@ -145,7 +145,7 @@ internal static class IspConfigWireMapper
         return total;
     }
 
-    /// <summary>A package limit; absence or <c>-1</c> is ISPConfig's "unlimited" .</summary>
+    /// <summary>A package limit; absence or <c>-1</c> is ISPConfig's "unlimited".</summary>
     private static long? ToLimit(string? text)
     {
         // 0 is treated as no limit, like -1 and absence, and the value stays in the panel's unit,

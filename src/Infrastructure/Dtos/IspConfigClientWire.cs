@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.IspConfig.Infrastructure.Dtos;
 /// <summary>
 /// The part of an ISPConfig 3.3 client row this add-on reads, as the wire
 /// names it. Every field is text: a member the panel sends as a number or a
-/// flag is read as its text rather than refusing the whole reply.
+/// flag is read as its text rather than refusing the whole reply.
 /// </summary>
 internal sealed record IspConfigClientWire
 {

@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.IspConfig.Infrastructure.Dtos;
 /// <summary>
 /// A site and its limits as ISPConfig reports it. <c>used</c> is the
 /// disk-usage figure in kilobytes and may be negative when the panel has no
-/// figure to give.
+/// figure to give.
 /// </summary>
 internal sealed record IspConfigQuotaWire
 {
