@@ -69,7 +69,7 @@ public sealed class IspConfigEndpoint
         // credential.
         try
         {
-            return new IspConfigEndpoint(PanelServerAddress.BaseUri(server, defaultPort: 8080), server.Username, secret);
+            return new IspConfigEndpoint(PanelServerAddress.BaseUri(server, defaultPort: IspConfigConnectionDefaults.Port), server.Username, secret);
         }
         catch (ArgumentException)
         {
