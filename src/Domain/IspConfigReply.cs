@@ -44,7 +44,7 @@ public sealed class IspConfigReply<T>
         refusal = _reason;
         // An accepted reply whose value is null also returns false, with refusal left at the
         // default reason, not a stored refusal.
-        if (_accepted && _value is { } synced) { value = synced; return true; }
+        if (_accepted && _value is { } answer) { value = answer; return true; }
 
         value = default;
         return false;

@@ -26,8 +26,8 @@ public static class IspConfigUsernames
             // Only ASCII letters count, so accented or other Unicode letters are rejected.
             var letter = (character is >= 'A' and <= 'Z') || (character is >= 'a' and <= 'z');
             // Position is not checked, so names like "-x" or "..." pass.
-            var continuation = letter || character is >= '0' and <= '9' or '_' or '.' or '-';
-            if (!continuation)
+            var allowed = letter || character is >= '0' and <= '9' or '_' or '.' or '-';
+            if (!allowed)
             {
                 return false;
             }

@@ -48,10 +48,10 @@ internal sealed class IspConfigSession : IIspConfigSession, IAsyncDisposable
 
         // The panel's username lookup yields only an id, so a second call fetches the full client.
         // A refusal passes through unchanged, and an id of zero or below counts as Missing.
-        var by = await LookupAsync("client_get_by_username", arguments, ReadClientId, ct);
-        if (!by.TryGet(out var id))
+        var lookup = await LookupAsync("client_get_by_username", arguments, ReadClientId, ct);
+        if (!lookup.TryGet(out var id))
         {
-            return by.TryGetRefusal(out var refusal)
+            return lookup.TryGetRefusal(out var refusal)
                 ? IspConfigLookup<IspConfigClient>.Refuse(refusal)
                 : IspConfigLookup<IspConfigClient>.Missing();
         }

@@ -84,14 +84,14 @@ internal static class IspConfigWireMapper
     {
         // A negative figure is ISPConfig's refusal to answer; such a
         // site is left out, and with no answer at all the usage stays unknown.
-        long? usedKilobytes = null;
+        long? usedDiskBytes = null;
         foreach (IspConfigQuotaWire site in sites)
         {
             // A missing, unparsable or negative figure is skipped. For example, used "2048" adds
             // 2048 × 1024 = 2,097,152 bytes to the total.
             if (IspConfigJson.TryReadSigned(site.Used, out long amount) && amount >= 0)
             {
-                usedKilobytes = (usedKilobytes ?? 0) + (amount * BytesPerKilobyte);
+                usedDiskBytes = (usedDiskBytes ?? 0) + (amount * BytesPerKilobyte);
             }
         }
 
@@ -111,7 +111,7 @@ internal static class IspConfigWireMapper
         }
 
         return new IspConfigUsageReading(
-            DiskUsedBytes: usedKilobytes,
+            DiskUsedBytes: usedDiskBytes,
             DiskLimitBytes: SumLimits(sites.Select(static site => site.HdQuota).ToList()),
             BandwidthUsedBytes: usedTrafficBytes,
             BandwidthLimitBytes: SumLimits(sites.Select(static site => site.TrafficQuota).ToList()));
