@@ -721,13 +721,10 @@ public sealed class IspConfigProvisioningProvider :
     {
         // Both limits go through the same megabyte-to-byte factor. For example, 1024 MB of traffic
         // becomes 1,073,741,824 bytes.
-        var boundedMegabytes = package.DiskLimitMb * BytesPerMegabyte;
-        var boundedBandwidth = package.TrafficLimitMb * BytesPerMegabyte;
-
         return new PanelPackageDetails(
             package.Name,
-            boundedMegabytes,
-            boundedBandwidth,
+            package.DiskLimitMb * BytesPerMegabyte,
+            package.TrafficLimitMb * BytesPerMegabyte,
             KnownKind: null,
             package.MailboxesLimit,
             package.DatabasesLimit,

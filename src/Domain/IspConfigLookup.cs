@@ -35,10 +35,10 @@ public sealed class IspConfigLookup<T>
     public static IspConfigLookup<T> Found(T value) => new(IspConfigOutcome.Accepted, value, default);
 
     /// <summary>The read found nothing to report.</summary>
-    public static IspConfigLookup<T> Missing() => new(IspConfigOutcome.Absent, default!, default);
+    public static IspConfigLookup<T> Missing() => new(IspConfigOutcome.Absent, default, default);
 
     /// <summary>The read was refused with the given reason.</summary>
-    public static IspConfigLookup<T> Refuse(PanelRefusalReason reason) => new(IspConfigOutcome.Refused, default!, reason);
+    public static IspConfigLookup<T> Refuse(PanelRefusalReason reason) => new(IspConfigOutcome.Refused, default, reason);
 
     /// <summary>
     /// Yields the value only when the read found one. An accepted read that holds no value reports as

@@ -43,17 +43,17 @@ internal sealed class IspConfigGateway : IIspConfigGateway
             {
                 IspConfigFault.None => IspConfigJson.ReadText(reply.Response),
                 IspConfigFault.LoginFailed or IspConfigFault.PermissionDenied => throw new IspConfigAccessRejectedException(),
-                _ => throw new IspConfigApiException(Domain.Enums.IspConfigFailure.UnrecognisedFault),
+                _ => throw new IspConfigApiException(IspConfigFailure.UnrecognisedFault),
             };
 
             // ReadText yields null for a non-string or empty response, so these cases are reported
             // as a non-API reply here too.
             if (!IspConfigInputRules.IsSendable(sessionId))
             {
-                throw new IspConfigApiException(Domain.Enums.IspConfigFailure.NotAnApiReply);
+                throw new IspConfigApiException(IspConfigFailure.NotAnApiReply);
             }
 
-            return new IspConfigSession(rpc, endpoint.BaseAddress.ToString(), sessionId!, _timeProvider, _logger);
+            return new IspConfigSession(rpc, endpoint.BaseAddress.ToString(), sessionId, _timeProvider, _logger);
         }
         catch
         {

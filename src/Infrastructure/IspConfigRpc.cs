@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Http;
 using Renrelia.Hostpanel.Plugins.IspConfig.Domain;
+using Renrelia.Hostpanel.Plugins.IspConfig.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.IspConfig.Domain.Exceptions;
 using Renrelia.Hostpanel.Plugins.IspConfig.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.IspConfig.Infrastructure.Dtos;
@@ -69,7 +70,7 @@ internal sealed class IspConfigRpc : IDisposable
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("ISPConfig {Method} was answered with HTTP {Status}.", method, response.StatusCode);
-                throw new IspConfigApiException(Domain.Enums.IspConfigFailure.HttpStatus, response.StatusCode);
+                throw new IspConfigApiException(IspConfigFailure.HttpStatus, response.StatusCode);
             }
 
             // MaxResponseBytes is 8 × 1024 × 1024 = 8,388,608 bytes; a larger body surfaces as a
@@ -97,10 +98,10 @@ internal sealed class IspConfigRpc : IDisposable
         // A fault value with no mapping throws instead of being reported as a generic failure.
         var failure = fault.Fault switch
         {
-            PluginHttpFault.ResponseTooLarge => Domain.Enums.IspConfigFailure.ReplyTooLarge,
-            PluginHttpFault.UnexpectedHost => Domain.Enums.IspConfigFailure.UnexpectedHost,
-            PluginHttpFault.Transport => Domain.Enums.IspConfigFailure.Transport,
-            PluginHttpFault.TimedOut => Domain.Enums.IspConfigFailure.TimedOut,
+            PluginHttpFault.ResponseTooLarge => IspConfigFailure.ReplyTooLarge,
+            PluginHttpFault.UnexpectedHost => IspConfigFailure.UnexpectedHost,
+            PluginHttpFault.Transport => IspConfigFailure.Transport,
+            PluginHttpFault.TimedOut => IspConfigFailure.TimedOut,
             _ => throw new ArgumentOutOfRangeException(nameof(fault), fault.Fault, "Unknown HTTP fault."),
         };
         return new IspConfigApiException(failure);
@@ -124,7 +125,7 @@ internal sealed class IspConfigRpc : IDisposable
         if (wire?.Code is null)
         {
             _logger.LogWarning("ISPConfig {Method} was answered with something that is not the remote API.", method);
-            throw new IspConfigApiException(Domain.Enums.IspConfigFailure.NotAnApiReply);
+            throw new IspConfigApiException(IspConfigFailure.NotAnApiReply);
         }
 
         // The classification also depends on the method, so the same code may map to different

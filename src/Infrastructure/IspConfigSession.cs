@@ -125,7 +125,7 @@ internal sealed class IspConfigSession : IIspConfigSession, IAsyncDisposable
         var read = await ReplyAsync(
             "server_get_app_version",
             NewArguments(),
-            static element => ReadVersion(element),
+            ReadVersion,
             invalid: null,
             ct);
 
@@ -164,7 +164,6 @@ internal sealed class IspConfigSession : IIspConfigSession, IAsyncDisposable
         arguments["client_id"] = clientId;
 
         var site = domain.Options;
-        var letsEncrypt = site.LetsEncrypt;
 
         arguments["params"] = new JsonObject
         {
@@ -183,8 +182,8 @@ internal sealed class IspConfigSession : IIspConfigSession, IAsyncDisposable
             ["is_subdomainwww"] = 1,
             ["subdomain"] = "www",
             ["php"] = Flag(site.Php),
-            ["ssl"] = Flag(letsEncrypt),
-            ["ssl_letsencrypt"] = Flag(letsEncrypt),
+            ["ssl"] = Flag(site.LetsEncrypt),
+            ["ssl_letsencrypt"] = Flag(site.LetsEncrypt),
             ["active"] = "y",
         };
         arguments["readonly"] = false;
